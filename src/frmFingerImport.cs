@@ -26,7 +26,7 @@ namespace MUGPDAFingerImportUIMi3c
 		/// All working files (the captured bitmap, its converted copy and the compressed copy) live
 		/// in the program's own folder under the base name set in the constructor.
 		/// </summary>
-		private string m_sPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\";
+		private string m_sPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
 		private string m_sFileName;
 		private string m_sDeviceFingerFileName = "Mi3cFinger.bmp";
 		[DllImport("MUGPDACogentMi3c.dll")]
@@ -75,7 +75,7 @@ namespace MUGPDAFingerImportUIMi3c
 		public bool m_bReturnImageByteArrayToCaller;
 		public byte[] m_oImageByteArray;
 		public clsIFImportUI.MUGPDAImageType m_eImageType;
-		public string m_sFinger;
+		public string m_sFinger = "";
 		public bool m_bCompress;
 		public bool m_bLocal;
 		public bool m_bKeepAlive;
@@ -384,7 +384,9 @@ namespace MUGPDAFingerImportUIMi3c
 		private void frmFingerImport_HandleDestroyed(object sender, System.EventArgs e)
 		{
 			int iRC = 0;
-			if (m_bKeepAlive)
+			// Mono destroys a modal dialog's handle when it closes: the kept-alive scanner is
+			// released only when the handle goes with the dialog itself.
+			if (m_bKeepAlive && this.Disposing)
 			{
 				iRC = DeInitCamera();
 				if (iRC != 0)

@@ -1,0 +1,13 @@
+using System;
+
+namespace MUGPDAIFImportUI
+{
+	public class clsIFImportUI
+	{
+		public enum MUGPDAImageType
+		{
+			MUGPDAImageTypeBMP,
+			MUGPDAImageTypeJPG
+		}
+	}
+}
