@@ -5,39 +5,38 @@ using System.Windows.Forms;
 namespace MUGPDADisplayStatus
 {
 	/// <summary>
-	/// A small borderless window that shows the current step (e.g. "Initializing") over the dialog.
+	/// Shows the current step (e.g. "Initializing") in a small bordered box over the form opened last.
+	/// The box lives inside that form rather than in a window of its own: under Mono a window shown
+	/// over a modal dialog keeps the keyboard from the dialog.
 	/// </summary>
 	public class clsMUGPDADisplayStatus
 	{
-		private Form m_oForm;
-		private Label m_oLabel;
+		private Label m_lblStatus;
 
 		public void DisplayStatus(string sTitle, string sStatus)
 		{
-			if (m_oForm == null || m_oForm.IsDisposed)
+			if (Application.OpenForms.Count == 0) { return; }
+			Form oForm = Application.OpenForms[Application.OpenForms.Count - 1];
+			if (m_lblStatus == null)
 			{
-				m_oForm = new Form();
-				m_oForm.FormBorderStyle = FormBorderStyle.FixedToolWindow;
-				m_oForm.StartPosition = FormStartPosition.CenterScreen;
-				m_oForm.ClientSize = new Size(200, 40);
-				m_oForm.ShowInTaskbar = false;
-				m_oForm.TopMost = true;
-				m_oLabel = new Label();
-				m_oLabel.Dock = DockStyle.Fill;
-				m_oLabel.Font = new Font("Tahoma", 10F, FontStyle.Bold);
-				m_oLabel.TextAlign = ContentAlignment.MiddleCenter;
-				m_oForm.Controls.Add(m_oLabel);
+				m_lblStatus = new Label();
+				m_lblStatus.BorderStyle = BorderStyle.FixedSingle;
+				m_lblStatus.BackColor = SystemColors.Info;
+				m_lblStatus.Font = new Font("Tahoma", 9F, FontStyle.Bold);
+				m_lblStatus.TextAlign = ContentAlignment.MiddleCenter;
+				m_lblStatus.Size = new Size(200, 50);
 			}
-			m_oForm.Text = sTitle;
-			m_oLabel.Text = sStatus;
-			m_oForm.Show();
+			if (m_lblStatus.Parent != oForm) { oForm.Controls.Add(m_lblStatus); }
+			m_lblStatus.Location = new Point((oForm.ClientSize.Width - m_lblStatus.Width) / 2, (oForm.ClientSize.Height - m_lblStatus.Height) / 2);
+			m_lblStatus.Text = sTitle + "\n" + sStatus;
+			m_lblStatus.BringToFront();
 			// Paint at once: the caller goes on with slow work without pumping messages.
-			m_oForm.Refresh();
+			m_lblStatus.Refresh();
 		}
 
 		public void HideStatus()
 		{
-			if (m_oForm != null && !m_oForm.IsDisposed) { m_oForm.Hide(); }
+			if (m_lblStatus != null && m_lblStatus.Parent != null) { m_lblStatus.Parent.Controls.Remove(m_lblStatus); }
 		}
 	}
 }
