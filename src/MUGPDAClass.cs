@@ -49,5 +49,13 @@ namespace MUGPDAClass
 		public string C_ID;
 		public string Code;
 		public string Description;
+
+		/// <summary>
+		/// Lists (the finger picker's, FillCodeList's combo box) show the description.
+		/// </summary>
+		public override string ToString()
+		{
+			return Description;
+		}
 	}
 }

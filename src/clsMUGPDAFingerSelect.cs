@@ -35,7 +35,6 @@ namespace MUGPDAFingerSelect
 				lstFingers.Font = new Font("Tahoma", 12F, FontStyle.Regular);
 				lstFingers.Location = new Point(4, 4);
 				lstFingers.Size = new Size(232, 220);
-				lstFingers.DisplayMember = "Description";
 				for (int i = 0; i < m_sCodes.Length; i++)
 				{
 					if (LimitFingers && Array.IndexOf(LimitedFingers, m_sCodes[i], 0, NumLimitedFingers) < 0) { continue; }

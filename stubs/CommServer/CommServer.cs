@@ -7,6 +7,7 @@
 // Start: mono CommServer.exe http://127.0.0.1:8085/ FOLDER USER PASSWORD
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -76,7 +77,7 @@ namespace MUGPDACommServer
 		/// </summary>
 		private string Enroll(XElement oRequest)
 		{
-			string sName = "";
+			string sName;
 			string sFolder;
 
 			if ((string)oRequest.Attribute("Function") != "EnrollFingerprint") { return "Unknown function: " + (string)oRequest.Attribute("Function"); }
@@ -84,10 +85,7 @@ namespace MUGPDACommServer
 			{
 				return "Login failed for user '" + (string)oRequest.Element("DBUserName") + "'.";
 			}
-			foreach (string sField in new string[] { "Site", "SI_ID", "Top_D_ID", "Parent_D_ID", "D_ID", "Top_R_ID", "Parent_R_ID", "R_ID", "F_ID", "FI_ID", "Finger" })
-			{
-				sName += (sName == "" ? "" : "_") + (string)oRequest.Element(sField);
-			}
+			sName = string.Join("_", new string[] { "Site", "SI_ID", "Top_D_ID", "Parent_D_ID", "D_ID", "Top_R_ID", "Parent_R_ID", "R_ID", "F_ID", "FI_ID", "Finger" }.Select(sField => (string)oRequest.Element(sField)));
 			sFolder = Path.Combine(m_sFolder, (string)oRequest.Element("DSN"));
 			Directory.CreateDirectory(sFolder);
 			File.WriteAllBytes(Path.Combine(sFolder, sName + "." + (string)oRequest.Element("Extension")), Convert.FromBase64String((string)oRequest.Element("Image")));
