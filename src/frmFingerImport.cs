@@ -875,6 +875,7 @@ namespace MUGPDAFingerImportUIMi3c
 					m_bLive = true;
 					btnCancel.Enabled = true;
 					btnAction.Enabled = true;
+					if (pbImage.Image != null) { pbImage.Image.Dispose(); }
 					pbImage.Image = null;
 					pbImage.Refresh();
 					pbBlank.BringToFront();
@@ -882,6 +883,8 @@ namespace MUGPDAFingerImportUIMi3c
 					iRC = fnOpenCameraFP();
 					if (iRC != 0)
 					{
+						m_bLive = false;
+						EnableButtons();
 						m_sLastError = "Error opening camera.";
 						return iRC;
 					}
@@ -1245,7 +1248,8 @@ namespace MUGPDAFingerImportUIMi3c
 				File.Move(m_sDeviceFingerFileName, m_sFileName + ".bmp");
 
 				sFunction = "pb image";
-				pbImage.Image = new Bitmap(m_sFileName + ".bmp");
+				// The preview gets a copy, so the file is not held open for the next capture's delete.
+				using (Bitmap oBitmap = new Bitmap(m_sFileName + ".bmp")) { pbImage.Image = new Bitmap(oBitmap); }
 				
 				sFunction = "done";
 				return 0;
@@ -1384,8 +1388,8 @@ namespace MUGPDAFingerImportUIMi3c
 				iRC = CaptureOnePrint();
 				if (iRC != 0)
 				{
-					// Any capture error leaves live mode and discards the preview, and the user
-					// must press Capture to start again.
+					// Any capture error leaves live mode, closes the camera and discards the preview,
+					// and the user must press Capture to start again.
 					pbImage.Image = null;
 					
 					m_bCancelled = false;
@@ -1393,6 +1397,7 @@ namespace MUGPDAFingerImportUIMi3c
 					m_bLive = false;
 					m_bImageCaptured = false;
 					m_iNumGoodPreviews = 0;
+					fnCloseCameraFP();
 
 					lblStatus.Text = "";
 					lblCaptured.Visible = false;

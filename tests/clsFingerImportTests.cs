@@ -193,6 +193,20 @@ namespace MUGPDAFingerImportTests
 		}
 
 		[Fact]
+		public void CameraThatFailsToOpenLeavesCaptureAndCancelWorking()
+		{
+			using (frmFingerImport oForm = new frmFingerImport())
+			{
+				Show(oForm,
+					Step(() => Captured(oForm), () => { oForm.DeInitCamera(); oForm.btnAction.PerformClick(); }),
+					Step(() => OpenBox(oForm.Text) != null, () => OpenBox(oForm.Text).Close()),
+					Step(() => OpenBox(oForm.Text) == null && oForm.btnAction.Text == "Capture", () => oForm.btnCancel.PerformClick()));
+				Assert.Equal("Error opening camera.", oForm.m_sLastError);
+				Assert.False(oForm.m_bOK);
+			}
+		}
+
+		[Fact]
 		public void KeepAliveLeavesTheScannerInitialisedUntilDisposed()
 		{
 			frmFingerImport oForm = new frmFingerImport();
