@@ -12,7 +12,7 @@ namespace MUGPDAClass
 		private Hashtable m_cValues = new Hashtable();
 		private string m_sLastError = "";
 
-		public int LoadDataFromFileLl(string sPath)
+		public int LoadDataFromFile(string sPath)
 		{
 			int iPos;
 			try
@@ -26,7 +26,7 @@ namespace MUGPDAClass
 			}
 			catch (Exception ex)
 			{
-				m_sLastError = "clsConfigData.LoadDataFromFileLl: " + ex.Message;
+				m_sLastError = "clsConfigData.LoadDataFromFile: " + ex.Message;
 				return 1;
 			}
 			return 0;

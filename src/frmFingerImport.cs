@@ -502,7 +502,7 @@ namespace MUGPDAFingerImportUIMi3c
 
 		private int ReadFPConfig()
 		{
-			MUGPDAClass.clsConfigData m_oConfigData;
+			MUGPDAClass.clsConfigData oConfigData;
 			string sConfigValue;
 			string sConfigKey;
 			string sConfigFullFilePath;
@@ -510,7 +510,7 @@ namespace MUGPDAFingerImportUIMi3c
 
 			try
 			{
-				m_oConfigData = new MUGPDAClass.clsConfigData();
+				oConfigData = new MUGPDAClass.clsConfigData();
 				sConfigFullFilePath = m_sPath + m_sFPConfigFileName;
 				sConfigKey = "";
 				sConfigValue = "";
@@ -522,24 +522,24 @@ namespace MUGPDAFingerImportUIMi3c
 					return 0;
 				}
 
-				iRC = m_oConfigData.LoadDataFromFileLl(sConfigFullFilePath);
+				iRC = oConfigData.LoadDataFromFile(sConfigFullFilePath);
 				if (iRC != 0)
 				{
-					m_sLastError = "Error reading FP config file (" + sConfigFullFilePath + "): " + m_oConfigData.GetConfigLastError();
+					m_sLastError = "Error reading FP config file (" + sConfigFullFilePath + "): " + oConfigData.GetConfigLastError();
 					return 1;
 				}
 				sConfigKey = "FP Quality Check";
-				sConfigValue = m_oConfigData.GetValue(sConfigKey).ToUpper();
+				sConfigValue = oConfigData.GetValue(sConfigKey).ToUpper();
 				// A missing or empty key means FALSE, and any value other than TRUE (in any case)
 				// also turns checking off.
 				if (sConfigValue == "KEY NOT FOUND!" || sConfigValue == "") { sConfigValue = "FALSE"; }
 				m_bFPQualityCheck = (sConfigValue == "TRUE");
 				sConfigKey = "FP Quality Threshold";
-				sConfigValue = m_oConfigData.GetValue(sConfigKey).ToUpper();
+				sConfigValue = oConfigData.GetValue(sConfigKey).ToUpper();
 				if (sConfigValue == "KEY NOT FOUND!" || sConfigValue == "") { m_iFPQualityThreshold = -1; }
 				else { m_iFPQualityThreshold = Convert.ToInt16(sConfigValue); }
 				sConfigKey = "FP Quality Minutiae Points";
-				sConfigValue = m_oConfigData.GetValue(sConfigKey).ToUpper();
+				sConfigValue = oConfigData.GetValue(sConfigKey).ToUpper();
 				if (sConfigValue == "KEY NOT FOUND!" || sConfigValue == "") { m_iFPQualityMinutiaePoints = -1; }
 				else { m_iFPQualityMinutiaePoints = Convert.ToInt16(sConfigValue); }
 			}
