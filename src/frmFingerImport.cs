@@ -415,16 +415,12 @@ namespace MUGPDAFingerImportUIMi3c
 
 		private string GetLastScannerError()
 		{
-			string sError = "FP Camera error occured.";
-
-			return sError;
+			return "FP Camera error occured.";
 		}
 
 		private int DisplayInit()
 		{
 			string sFinger = "";
-			int iTopMargin = this.pbImage.Height;
-			int iWidth = this.pbImage.Width;
 			int iRC = 0;
 
 			try
@@ -471,7 +467,7 @@ namespace MUGPDAFingerImportUIMi3c
 				}
 
 				// size the picturebox
-				this.pbImage.Height = (int)(this.pbImage.Width * ((double)m_iImageHeight / (double)m_iImageWidth));
+				this.pbImage.Height = (int)(this.pbImage.Width * ((double)m_iImageHeight / m_iImageWidth));
 					
 				// blank out the picturebox
 				this.pbImage.Image = null;
@@ -553,25 +549,17 @@ namespace MUGPDAFingerImportUIMi3c
 
 		private void PlaceControls()
 		{
-			
-			long left;
-			long top1;
-			long borders;
-
-			System.Drawing.Size t_size = this.ClientSize;
-			left = t_size.Width;
-			top1 = this.ClientSize.Height;
-			borders = 0; 
+			int iClientHeight = this.ClientSize.Height;
 
 			try
 			{
-				btnAction.Top = (int)borders + 4;
+				btnAction.Top = 4;
 				btnOK.Top = btnAction.Top + btnAction.Height + 4;
 				// This subtracts the form's non-client height (form height minus client height)
 				// from the client height. It then leaves room for the finger label, a 4 px gap and
 				// two more label heights. For example, a client height of 268 and form height of
 				// 294 give 268 - 26 - 25 - 4 - 50 = 163.
-				txtFinger.Top = (int)top1 - (this.Height - (int)top1) - txtFinger.Height - 4 - txtFinger.Height * 2;
+				txtFinger.Top = iClientHeight - (this.Height - iClientHeight) - txtFinger.Height - 4 - txtFinger.Height * 2;
 				
 				// position image
 				pbImage.Top = btnAction.Top;
@@ -590,7 +578,7 @@ namespace MUGPDAFingerImportUIMi3c
 				btnCancel.Top = pbImage.Top + pbImage.Height - btnCancel.Height;
 
 				lblStatus.Top = txtFinger.Top + txtFinger.Height + 4;
-				lblStatus.Height = (int)top1 - (this.Height - (int)top1) - lblStatus.Top - 8;
+				lblStatus.Height = iClientHeight - (this.Height - iClientHeight) - lblStatus.Top - 8;
 				
 				lblCaptured.Top = lblStatus.Top;
 				lblCaptured.Left = lblStatus.Left;
