@@ -842,9 +842,9 @@ namespace MUGPDAFingerImportUIMi3c
 		private int DoAction()
 		{
 			bool bCaptured = false;
-			bool bFPQualityThresholdEval = false;
+			bool bFPQualityBelowThreshold = false;
 			Int64 lQualityScore = 0;
-			Int64 lMinutiaeScore = 0;
+			Int64 lMinutiaCount = 0;
 			int iRC = 0;
 			try
 			{
@@ -916,21 +916,21 @@ namespace MUGPDAFingerImportUIMi3c
 						if (chkQuality.Checked)
 						{
 							m_oMUGPDADisplayStatus.DisplayStatus(this.Text, "Scoring Print");
-							iRC = ScoreFingerprint(ref lQualityScore, ref lMinutiaeScore);
+							iRC = ScoreFingerprint(ref lQualityScore, ref lMinutiaCount);
 							if (iRC != 0)
 							{
 								m_oMUGPDADisplayStatus.HideStatus();
 								return iRC;
 							}
 							m_oMUGPDADisplayStatus.HideStatus();
-							lblScore.Text = "Score: " + lQualityScore.ToString() + "; " + lMinutiaeScore.ToString() + " min. points";
+							lblScore.Text = "Score: " + lQualityScore.ToString() + "; " + lMinutiaCount.ToString() + " min. points";
 							lblScore.Visible = true;
 							// A threshold of -1 (missing key) disables that test. The comparison
 							// is strict, so with a threshold of 40 a score of 40 passes and 39
 							// fails.
-							if (m_iFPQualityThreshold > -1 && lQualityScore < m_iFPQualityThreshold) bFPQualityThresholdEval = true;
-							if (m_iFPQualityMinutiaePoints > -1 && lMinutiaeScore < m_iFPQualityMinutiaePoints) bFPQualityThresholdEval = true;
-							if (bFPQualityThresholdEval)
+							if (m_iFPQualityThreshold > -1 && lQualityScore < m_iFPQualityThreshold) bFPQualityBelowThreshold = true;
+							if (m_iFPQualityMinutiaePoints > -1 && lMinutiaCount < m_iFPQualityMinutiaePoints) bFPQualityBelowThreshold = true;
+							if (bFPQualityBelowThreshold)
 							{
 								m_iFPQualityNumAttempts++;
 								bCaptured = false;
